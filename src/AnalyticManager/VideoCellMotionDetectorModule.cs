@@ -184,7 +184,7 @@ namespace Ion.Services.Analytics.Engines
 
             buffer.AppendFormat("</{0}:Data>", CommonNamespaces.OnVifSchemaNamespacePrefix);
 
-            buffer.AppendFormat("<{0}:ParentTopic>{1}:{2}</{0}:ParentTopic>", CommonNamespaces.OnVifSchemaNamespacePrefix, CommonNamespaces.OnVifTopicsNamespacePrefix, "tns1:RuleEngine/CellMotionDetector/Motion");
+            buffer.AppendFormat("<{0}:ParentTopic>{2}</{0}:ParentTopic>", CommonNamespaces.OnVifSchemaNamespacePrefix, CommonNamespaces.OnVifTopicsNamespacePrefix, "tns1:RuleEngine/CellMotionDetector/Motion");
 
             buffer.AppendFormat("</{0}:Messages>", CommonNamespaces.OnVifSchemaNamespacePrefix);
 

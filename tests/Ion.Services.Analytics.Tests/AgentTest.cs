@@ -41,6 +41,12 @@ namespace Ion.Services.Analytics.Tests
       return service;
     }
 
+    protected HttpAnalyticService StartHttp()
+    {
+      EventManager.GetInstance().Fire(null, "System/PostOnAgentStarted", new EventManagerArgs("agent"));
+      return (HttpAnalyticService)HttpServicesManager.GetInstance().GetHttpService("analytics");
+    }
+
     public void Dispose()
     {
       if (Directory.Exists(m_DataStore))

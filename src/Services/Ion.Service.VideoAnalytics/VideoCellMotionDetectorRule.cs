@@ -302,7 +302,7 @@ namespace Ion.Services.Analytics.Engines
                 resultXml.AppendFormat(@"</{0}:Data>", CommonNamespaces.OnVifSchemaNamespacePrefix);
             }
 
-            resultXml.AppendFormat(@"<{0}:ParentTopic>{1}:{2}</{0}:ParentTopic>", CommonNamespaces.OnVifSchemaNamespacePrefix, CommonNamespaces.OnVifTopicsNamespacePrefix, @"tns1:RuleEngine/CellMotionDetector/Motion");
+            resultXml.AppendFormat(@"<{0}:ParentTopic>{2}</{0}:ParentTopic>", CommonNamespaces.OnVifSchemaNamespacePrefix, CommonNamespaces.OnVifTopicsNamespacePrefix, @"tns1:RuleEngine/CellMotionDetector/Motion");
             resultXml.AppendFormat(@"</{0}:Messages>", CommonNamespaces.OnVifSchemaNamespacePrefix);
             resultXml.AppendFormat(@"</{0}:RuleDescription>", CommonNamespaces.OnVifSchemaNamespacePrefix);
 

@@ -400,6 +400,8 @@ namespace Ion.Services.Analytics
             {
                 EventManagerArgs args = e as EventManagerArgs;
                 var sourceId = Convert.ToString(args["videoinput"]);
+                if (GetAnalyticEngine("vae_" + sourceId) == null)
+                    m_EngineList.Add(new Engines.VideoAnalyticEngine(sourceId));
                 if (ProductManager.GetInstance().IsFeatureSupported("analytics.ai.package.management") == true)
                 {
                     var dataObjectDir = EnvironmentInfo.GetPrivateDataStoreDirectory(SystemConstants.AiModelStore, true);

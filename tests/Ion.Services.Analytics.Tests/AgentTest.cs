@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
 using Ion.Framework.Core;
+using Ion.Framework.Http;
 using Ion.Framework.Service;
 using Ion.Services.Analytics;
 using Ion.Services.Core;
@@ -45,6 +49,33 @@ namespace Ion.Services.Analytics.Tests
     {
       EventManager.GetInstance().Fire(null, "System/PostOnAgentStarted", new EventManagerArgs("agent"));
       return (HttpAnalyticService)HttpServicesManager.GetInstance().GetHttpService("analytics");
+    }
+
+    // A .zip of the sample package's manifest (or the one given) and the named files of the sample's build.
+    protected static HttpFile Package(string fileName, string manifest, params string[] entries)
+    {
+      MemoryStream stream = new MemoryStream();
+      using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
+      {
+        foreach (string entry in entries.Prepend("manifest.xml"))
+        {
+          string path = Path.Combine(AppContext.BaseDirectory, entry);
+          byte[] content = entry == "manifest.xml" && manifest != null ? Encoding.UTF8.GetBytes(manifest) : File.Exists(path) ? File.ReadAllBytes(path) : new byte[1];
+          using (Stream target = zip.CreateEntry(entry).Open())
+            target.Write(content, 0, content.Length);
+        }
+      }
+      return new HttpFile(fileName, stream.ToArray());
+    }
+
+    protected static HttpFile Sample()
+    {
+      return Package("sample.zip", null, "SampleAiPackage.dll");
+    }
+
+    protected static string Request(HttpAnalyticService http, string name, IonRole role, string query, params HttpFile[] files)
+    {
+      return http.VTable[name](new HttpContext(files), new HttpRequestArgs(role, query));
     }
 
     public void Dispose()

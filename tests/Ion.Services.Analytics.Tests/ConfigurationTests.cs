@@ -12,19 +12,19 @@ namespace Ion.Services.Analytics.Tests
     {
       StartAnalytics("analytics");
       HttpAnalyticService http = StartHttp();
-      PackageTests.Request(http, "addpackage", IonRole.Administrator, "", PackageTests.Sample());
-      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=70\r\n", PackageTests.Request(http, "paramlist", IonRole.Administrator, Rule));
+      Request(http, "addpackage", IonRole.Administrator, "", Sample());
+      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=70\r\n", Request(http, "paramlist", IonRole.Administrator, Rule));
 
-      PackageTests.Request(http, "setparams", IonRole.Administrator, Rule + "&analytic.SAMPLE_RULE.minconfidence=90");
-      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=90\r\n", PackageTests.Request(http, "paramlist", IonRole.Administrator, Rule));
-      PackageTests.Request(http, "reloadparams", IonRole.Administrator, Rule);
-      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=70\r\n", PackageTests.Request(http, "paramlist", IonRole.Administrator, Rule));
+      Request(http, "setparams", IonRole.Administrator, Rule + "&analytic.SAMPLE_RULE.minconfidence=90");
+      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=90\r\n", Request(http, "paramlist", IonRole.Administrator, Rule));
+      Request(http, "reloadparams", IonRole.Administrator, Rule);
+      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=70\r\n", Request(http, "paramlist", IonRole.Administrator, Rule));
 
-      PackageTests.Request(http, "setparams", IonRole.Administrator, Rule + "&analytic.SAMPLE_RULE.minconfidence=90");
-      PackageTests.Request(http, "saveparams", IonRole.Administrator, Rule);
-      PackageTests.Request(http, "reloadparams", IonRole.Administrator, Rule);
-      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=90\r\n", PackageTests.Request(http, "paramlist", IonRole.Administrator, Rule));
-      Assert.Equal("", PackageTests.Request(http, "paramlist", IonRole.Administrator, "group=videoinput_1"));
+      Request(http, "setparams", IonRole.Administrator, Rule + "&analytic.SAMPLE_RULE.minconfidence=90");
+      Request(http, "saveparams", IonRole.Administrator, Rule);
+      Request(http, "reloadparams", IonRole.Administrator, Rule);
+      Assert.Equal("analytic.SAMPLE_RULE.minconfidence=90\r\n", Request(http, "paramlist", IonRole.Administrator, Rule));
+      Assert.Equal("", Request(http, "paramlist", IonRole.Administrator, "group=videoinput_1"));
     }
 
     [Fact]
@@ -34,7 +34,7 @@ namespace Ion.Services.Analytics.Tests
 
       Assert.False(http.IsConfigurationComponentSupported("analytic"));
       Assert.Equal(HttpStatusCodes.ServerErrorServiceUnavailable,
-        Assert.Throws<IonException>(() => PackageTests.Request(http, "paramlist", IonRole.Administrator, Rule)).Status);
+        Assert.Throws<IonException>(() => Request(http, "paramlist", IonRole.Administrator, Rule)).Status);
     }
   }
 }

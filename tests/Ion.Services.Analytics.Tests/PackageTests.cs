@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Text;
 using Ion.Framework;
 using Ion.Framework.Core;
 using Ion.Framework.Http;
@@ -17,33 +15,6 @@ namespace Ion.Services.Analytics.Tests
     private static string Store
     {
       get { return EnvironmentInfo.GetPrivateDataStoreDirectory(SystemConstants.AiModelStore, true).FullName; }
-    }
-
-    // A .zip of the sample package's manifest (or the one given) and the named files of the sample's build.
-    internal static HttpFile Package(string fileName, string manifest, params string[] entries)
-    {
-      MemoryStream stream = new MemoryStream();
-      using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
-      {
-        foreach (string entry in entries.Prepend("manifest.xml"))
-        {
-          string path = Path.Combine(AppContext.BaseDirectory, entry);
-          byte[] content = entry == "manifest.xml" && manifest != null ? Encoding.UTF8.GetBytes(manifest) : File.Exists(path) ? File.ReadAllBytes(path) : new byte[1];
-          using (Stream target = zip.CreateEntry(entry).Open())
-            target.Write(content, 0, content.Length);
-        }
-      }
-      return new HttpFile(fileName, stream.ToArray());
-    }
-
-    internal static HttpFile Sample()
-    {
-      return Package("sample.zip", null, "SampleAiPackage.dll");
-    }
-
-    internal static string Request(HttpAnalyticService http, string name, IonRole role, string query, params HttpFile[] files)
-    {
-      return http.VTable[name](new HttpContext(files), new HttpRequestArgs(role, query));
     }
 
     private static IEnumerable<string> Engines(AnalyticManagerService service)

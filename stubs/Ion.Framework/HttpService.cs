@@ -102,7 +102,6 @@ namespace Ion.Services.Web.Core
         // Checks every enlisted component and parameter before any is changed.
         protected string ExecuteTransactionalConfigurationAction(HttpTransaction transaction, string action, IService service)
         {
-            ValidateService(service);
             List<IDataObject> dataObjects = new List<IDataObject>();
             foreach (HttpComponent component in transaction.Components)
             {

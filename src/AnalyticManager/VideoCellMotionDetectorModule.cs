@@ -133,7 +133,8 @@ namespace Ion.Services.Analytics.Engines
             buffer.AppendFormat("<{0}:Parameters>", CommonNamespaces.OnVifSchemaNamespacePrefix);
 
             PropertyDescription pDesc = ServiceManager.GetInstance().GetPropertyDescription(m_VideoInputId + ".roi_1.sensitivity");
-            buffer.AppendFormat("<{0}:SimpleItem Name='Sensitivity' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pDesc.Value);
+            if (pDesc != null)
+                buffer.AppendFormat("<{0}:SimpleItem Name='Sensitivity' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pDesc.Value);
 
             buffer.AppendFormat("<{0}:ElementItem Name='Layout'>", CommonNamespaces.OnVifSchemaNamespacePrefix);
 

@@ -71,17 +71,20 @@ namespace Ion.Services.Analytics.Tests
     [Fact]
     public void ReplacingAnInstalledPackageIsFinishedAtNextStartUp()
     {
-      StartAnalytics("analytics");
+      AnalyticManagerService service = StartAnalytics("analytics");
       HttpAnalyticService http = StartHttp();
-      Request(http, "addpackage", IonRole.Administrator, "", Sample());
+      Assert.True(service.AddPackage(Sample().CopyTo(m_DataStore)));
 
       Request(http, "addpackage", IonRole.Administrator, "", Package("sample.zip", null, "SampleAiPackage.dll", "Ion.Services.Analytics.Tests.dll"));
       Assert.True(File.Exists(Path.Combine(Store, "SAMPLE", "TO_REPLACE.txt")));
       Assert.False(File.Exists(Path.Combine(Store, "SAMPLE", "Ion.Services.Analytics.Tests.dll")));
+      string other = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "manifest.xml")).Replace("\"SAMPLE\"", "\"OTHER\"");
+      Request(http, "addpackage", IonRole.Administrator, "", Package("other.zip", other, "SampleAiPackage.dll"));
 
       Assert.True(new AnalyticManagerService().InitializeDatabase());
       Assert.True(File.Exists(Path.Combine(Store, "SAMPLE", "Ion.Services.Analytics.Tests.dll")));
       Assert.False(File.Exists(Path.Combine(Store, "SAMPLE", "TO_REPLACE.txt")));
+      Assert.False(File.Exists(Path.Combine(Store, "OTHER", "Ion.Services.Analytics.Tests.dll")));
     }
 
     [Fact]

@@ -24,8 +24,8 @@ namespace Ion.Services.Analytics.Tests
     public void StartUpCreatesDatabaseAndFinishesPendingPackageChanges()
     {
       string store = EnvironmentInfo.GetPrivateDataStoreDirectory(SystemConstants.AiModelStore, true).FullName;
-      Directory.CreateDirectory(Path.Combine(store, "temp"));
-      File.WriteAllText(Path.Combine(store, "temp", "manifest.xml"), "new");
+      Directory.CreateDirectory(Path.Combine(store, "REPLACED.temp"));
+      File.WriteAllText(Path.Combine(store, "REPLACED.temp", "manifest.xml"), "new");
       Directory.CreateDirectory(Path.Combine(store, "REPLACED"));
       File.WriteAllText(Path.Combine(store, "REPLACED", "TO_REPLACE.txt"), "");
       Directory.CreateDirectory(Path.Combine(store, "REMOVED"));
@@ -36,7 +36,7 @@ namespace Ion.Services.Analytics.Tests
       Assert.True(File.Exists(Path.Combine(m_DataStore, "database", "AnalyticManagerServiceConfiguration.xml")));
       Assert.Equal("new", File.ReadAllText(Path.Combine(store, "REPLACED", "manifest.xml")));
       Assert.False(File.Exists(Path.Combine(store, "REPLACED", "TO_REPLACE.txt")));
-      Assert.False(Directory.Exists(Path.Combine(store, "temp")));
+      Assert.False(Directory.Exists(Path.Combine(store, "REPLACED.temp")));
       Assert.False(Directory.Exists(Path.Combine(store, "REMOVED")));
       Assert.Equal(HealthCheckState.Ok, HealthCheckManager.GetInstance()["AnalyticManagerService"]);
       Assert.True(service.Validate());

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml.Linq;
 using Ion.Framework.Core;
@@ -82,14 +83,18 @@ namespace Ion.Services.Analytics.Tests
     public void RuleSetsRoisFromActiveCellsAndDescribesItself()
     {
       IAnalyticEngine engine = StartEngine("analytics,video.motion");
-      UpdateRule(engine, Mask(new[] { 2, 4, 4, 7 }), "3");
+      IAnalyticRule rule = engine.AnalyticRules.Single();
+      rule.UpdateRule(new List<Dictionary<string, string>>
+      {
+        new Dictionary<string, string> { { "activecells", Mask(new[] { 2, 4, 4, 7 }) }, { "mincount", "3" }, { "alarmondelay", "5" }, { "alarmoffdelay", "7" } }
+      });
 
       Assert.Equal(true, Roi(1, "enabled"));
-      Assert.Equal(String.Format("{0},{1},{2},{3}", 2 / 18.0, 4 / 22.0, 6 / 18.0, 11 / 22.0), Roi(1, "position"));
+      Assert.Equal(String.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", 2 / 18.0, 4 / 22.0, 6 / 18.0, 11 / 22.0), Roi(1, "position"));
       Assert.Equal(3, Roi(1, "framecount"));
       Assert.Equal(false, Roi(2, "enabled"));
-      IAnalyticRule rule = engine.AnalyticRules.Single();
-      Assert.Equal("0", Item(rule.ConfigurationToXml(), "AlarmOnDelay"));
+      Assert.Equal("5", Item(rule.ConfigurationToXml(), "AlarmOnDelay"));
+      Assert.Equal("7", Item(rule.ConfigurationToXml(), "AlarmOffDelay"));
       Assert.Equal(MotionTopic, XElement.Parse(rule.DescriptionToXml()).Descendants().Single(x => x.Name.LocalName == "ParentTopic").Value);
       string topic, httpEvent;
       Assert.Equal("RuleEngine", XElement.Parse(rule.EventTopicDescriptionToXml(out topic, out httpEvent)).Name.LocalName);
@@ -98,17 +103,42 @@ namespace Ion.Services.Analytics.Tests
     }
 
     [Fact]
-    public void RuleMaskOfTwoRectanglesRoundTrips()
+    public void RuleMaskOfTwoRectanglesRoundTripsInAnyCulture()
     {
       IAnalyticEngine engine = StartEngine("analytics,video.motion");
       string mask = Mask(new[] { 0, 0, 3, 5 }, new[] { 10, 12, 8, 10 });
-      UpdateRule(engine, mask, "2");
+      CultureInfo culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+      CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator = ",";
+      byte[] expected = new byte[100], actual = new byte[100];
+      try
+      {
+        UpdateRule(engine, mask, "2");
+        Packbits.Unpack(Convert.FromBase64String(Item(engine.AnalyticRules.Single().ConfigurationToXml(), "ActiveCells")), actual);
+      }
+      finally
+      {
+        CultureInfo.CurrentCulture = culture;
+      }
 
       Assert.Equal(false, Roi(3, "enabled"));
-      byte[] expected = new byte[100], actual = new byte[100];
       Packbits.Unpack(Convert.FromBase64String(mask), expected);
-      Packbits.Unpack(Convert.FromBase64String(Item(engine.AnalyticRules.Single().ConfigurationToXml(), "ActiveCells")), actual);
       Assert.Equal(expected, actual);
+    }
+
+    [Fact]
+    public void VideoInputWithoutRoisLeavesOutTheirParameters()
+    {
+      AnalyticManagerService service = StartAnalytics("analytics,video.motion");
+      EventManagerArgs args = new EventManagerArgs("videoinput_2");
+      args.Args.Add("videoinput", "videoinput_2");
+      EventManager.GetInstance().Fire(null, "VideoInput/RegisterVideoSource", args);
+      IAnalyticEngine engine = service.GetAnalyticEngine("vae_videoinput_2");
+
+      string xml = engine.AnalyticRules.Single().ConfigurationToXml();
+      Assert.Equal("4", Item(xml, "MinCount"));
+      Assert.DoesNotContain("AlarmOnDelay", xml);
+      Assert.DoesNotContain("Sensitivity", XElement.Parse(engine.AnalyticModules.Single().ConfigurationToXml()).ToString());
     }
 
     [Fact]

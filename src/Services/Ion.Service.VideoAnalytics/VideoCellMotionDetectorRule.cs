@@ -5,6 +5,7 @@ using Ion.Framework.Service;
 using Ion.Services.Analytics.Common;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -162,7 +163,7 @@ namespace Ion.Services.Analytics.Engines
                         {
                             Name = "Position",
                             AlternateName = string.Format(@"{0}.roi_{1}.position", m_VideoInputId, roiIndex),
-                            Value = string.Format("{0},{1},{2},{3}", top, left, bottom, right)
+                            Value = string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", top, left, bottom, right)
                         };
                         pds.Add(pd);
                         if (minCount != -1)
@@ -172,6 +173,26 @@ namespace Ion.Services.Analytics.Engines
                                 Name = "FrameCount",
                                 AlternateName = string.Format(@"{0}.roi_{1}.framecount", m_VideoInputId, roiIndex),
                                 Value = minCount
+                            };
+                            pds.Add(pd);
+                        }
+                        if (alarmOnDelay != -1)
+                        {
+                            pd = new PropertyDescription
+                            {
+                                Name = "AlarmOnDelay",
+                                AlternateName = string.Format(@"{0}.roi_{1}.alarmondelay", m_VideoInputId, roiIndex),
+                                Value = alarmOnDelay
+                            };
+                            pds.Add(pd);
+                        }
+                        if (alarmOffDelay != -1)
+                        {
+                            pd = new PropertyDescription
+                            {
+                                Name = "AlarmOffDelay",
+                                AlternateName = string.Format(@"{0}.roi_{1}.alarmoffdelay", m_VideoInputId, roiIndex),
+                                Value = alarmOffDelay
                             };
                             pds.Add(pd);
                         }
@@ -209,13 +230,15 @@ namespace Ion.Services.Analytics.Engines
             if (true)
             {
                 PropertyDescription pd = ServiceManager.GetInstance().GetPropertyDescription(string.Format(@"{0}.roi_1.alarmondelay", m_VideoInputId));
-                resultXml.AppendFormat(@"<{0}:SimpleItem Name='AlarmOnDelay' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pd.Value);
+                if (pd != null)
+                    resultXml.AppendFormat(@"<{0}:SimpleItem Name='AlarmOnDelay' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pd.Value);
             }
 
             if (true)
             {
                 PropertyDescription pd = ServiceManager.GetInstance().GetPropertyDescription(string.Format(@"{0}.roi_1.alarmoffdelay", m_VideoInputId));
-                resultXml.AppendFormat(@"<{0}:SimpleItem Name='AlarmOffDelay' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pd.Value);
+                if (pd != null)
+                    resultXml.AppendFormat(@"<{0}:SimpleItem Name='AlarmOffDelay' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pd.Value);
             }
 
             // convert roi to mask
@@ -239,10 +262,10 @@ namespace Ion.Services.Analytics.Engines
                     string[] positions = Convert.ToString(pd.Value).Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (positions.Length == 4)
                     {
-                        double top = Convert.ToDouble(positions[0]);
-                        double left = Convert.ToDouble(positions[1]);
-                        double bottom = Convert.ToDouble(positions[2]);
-                        double right = Convert.ToDouble(positions[3]);
+                        double top = Convert.ToDouble(positions[0], CultureInfo.InvariantCulture);
+                        double left = Convert.ToDouble(positions[1], CultureInfo.InvariantCulture);
+                        double bottom = Convert.ToDouble(positions[2], CultureInfo.InvariantCulture);
+                        double right = Convert.ToDouble(positions[3], CultureInfo.InvariantCulture);
 
                         var left_index = Convert.ToInt32(Math.Round(left * m_Columns));
                         var right_index = Convert.ToInt32(Math.Round(right * m_Columns));

@@ -48,7 +48,7 @@ namespace Ion.Services.Analytics
                     if (File.Exists(Path.Combine(dir.FullName,"TO_REPLACE.txt")))
                     {
                         Directory.Delete(dir.FullName, true);
-                        MoveTempPackageFiles(dir.FullName);
+                        Directory.Move(dir.FullName + ".temp", dir.FullName);
                     }
                     if (File.Exists(Path.Combine(dir.FullName, "TO_REMOVE.txt")))
                     {
@@ -179,6 +179,7 @@ namespace Ion.Services.Analytics
                             string filePath = Path.Combine(decompressedFilePath, filename);
                             if (!IsPathInside(decompressedFilePath, filePath))
                                 return false;
+                            Directory.CreateDirectory(decompressedFilePath);
                             using (FileStream fs = File.Create(filePath))
                             {
                                 ze.Extract(fs);
@@ -246,6 +247,10 @@ namespace Ion.Services.Analytics
             string packageDir = Path.Combine(storageDir.FullName, id);
             if (Directory.Exists(packageDir))
             {
+                // the new files wait beside the package, so that the next upload does not take them
+                if (Directory.Exists(packageDir + ".temp"))
+                    Directory.Delete(packageDir + ".temp", true);
+                MoveTempPackageFiles(packageDir + ".temp");
                 File.Create(Path.Combine(packageDir, "TO_REPLACE.txt"));
             }
             else

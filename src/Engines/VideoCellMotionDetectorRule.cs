@@ -374,11 +374,11 @@ namespace Ion.Services.Analytics.Engines
             int maxArea = 0;
             int nrows = matrix.RowCount;
             int ncols = matrix.ColumnCount;
-            int max_i=0, max_j=0, max_h=0, max_w=0;
+            int max_x=0, max_y=0, max_h=0, max_w=0;
 
-            int[] height = new int [ncols];//leftmost column reachable per column
+            int[] rowStart = new int [ncols];//leftmost column reachable per column
             int[] rowEnd = Enumerable.Repeat(ncols, ncols).ToArray();//initially all elements are ncols
-            int[] width = new int[ncols];		// heights of rectangles under which resp. bit maps lie
+            int[] height = new int[ncols];		// heights of rectangles under which resp. bit maps lie
 
             int left = 0;	// initialize left as 0
             int right;
@@ -402,7 +402,7 @@ namespace Ion.Services.Analytics.Engines
                     // the height of rectangle is 0
                     if (!matrix[i, j])
                     {
-                        width[j] = 0;
+                        height[j] = 0;
                     }
                     else
                     {
@@ -410,12 +410,12 @@ namespace Ion.Services.Analytics.Engines
                         // at (i-1, j) is also 1 then height 
                         // of the rectangle can be increased
                         // by 1
-                        width[j]++;
+                        height[j]++;
                     }
 
                     if (!matrix[i, j])
                     {
-                        height[j] = 0;
+                        rowStart[j] = 0;
                         left = j + 1;
                     }
 
@@ -424,7 +424,7 @@ namespace Ion.Services.Analytics.Engines
                         // since we need the position
                         // of the leftmost 1 in
                         // the jth column.
-                        height[j] = Math.Max(height[j], left);
+                        rowStart[j] = Math.Max(rowStart[j], left);
                     }
                 }
 
@@ -450,18 +450,18 @@ namespace Ion.Services.Analytics.Engines
                 //change area if required
                 for (int j = 0; j < ncols; j++)
                 {
-                    if ((width[j] * (rowEnd[j] - height[j])) > maxArea)
+                    if ((height[j] * (rowEnd[j] - rowStart[j])) > maxArea)
                     {
-                        max_i = height[j];
-                        max_j = i - (width[j]-1);
-                        max_h = width[j];
-                        max_w = rowEnd[j] - height[j];
-                        maxArea = Math.Max(maxArea, width[j] * (rowEnd[j] - height[j]));
+                        max_x = rowStart[j];
+                        max_y = i - (height[j]-1);
+                        max_h = height[j];
+                        max_w = rowEnd[j] - rowStart[j];
+                        maxArea = Math.Max(maxArea, height[j] * (rowEnd[j] - rowStart[j]));
                     }
                 }
             }
 
-            return new Rect(max_i, max_j, max_w, max_h);
+            return new Rect(max_x, max_y, max_w, max_h);
         }
         void SetToZeroRect(Rect rc, BitMatrix bm)
         {

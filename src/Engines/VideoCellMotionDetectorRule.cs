@@ -221,20 +221,17 @@ namespace Ion.Services.Analytics.Engines
                 , Name
                 , Type);
             resultXml.AppendFormat(@"<{0}:Parameters>", CommonNamespaces.OnVifSchemaNamespacePrefix);
-            if (true)
             {
                 PropertyDescription pd = ServiceManager.GetInstance().GetPropertyDescription(string.Format(@"{0}.roi_1.motiononthreshold", m_VideoInputId));
                 resultXml.AppendFormat(@"<{0}:SimpleItem Name='MinCount' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, 4);
             }
 
-            if (true)
             {
                 PropertyDescription pd = ServiceManager.GetInstance().GetPropertyDescription(string.Format(@"{0}.roi_1.alarmondelay", m_VideoInputId));
                 if (pd != null)
                     resultXml.AppendFormat(@"<{0}:SimpleItem Name='AlarmOnDelay' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, pd.Value);
             }
 
-            if (true)
             {
                 PropertyDescription pd = ServiceManager.GetInstance().GetPropertyDescription(string.Format(@"{0}.roi_1.alarmoffdelay", m_VideoInputId));
                 if (pd != null)
@@ -289,9 +286,9 @@ namespace Ion.Services.Analytics.Engines
                 }
             }
             // pack mask
-            var bytes2 = new byte[m_BufferLength];
-            int count = Packbits.Pack(bytes, bytes2);
-            string activeCellsData = Convert.ToBase64String(bytes2, 0, count);
+            var packedBytes = new byte[m_BufferLength];
+            int count = Packbits.Pack(bytes, packedBytes);
+            string activeCellsData = Convert.ToBase64String(packedBytes, 0, count);
             resultXml.AppendFormat(@"<{0}:SimpleItem Name='ActiveCells' Value='{1}'/>", CommonNamespaces.OnVifSchemaNamespacePrefix, activeCellsData);
             resultXml.AppendFormat(@"</{0}:Parameters>", CommonNamespaces.OnVifSchemaNamespacePrefix);
             resultXml.AppendFormat(@"</{0}:Rule>", CommonNamespaces.AnalyticsNamespacePrefix);

@@ -214,10 +214,10 @@ namespace Ion.Services.Analytics
                             return false;
                         for (int i = m_DataObjectCollections2.Count - 1; i >= 0; --i)
                         {
-                            IDataObject node2;
-                            if (m_DataObjectCollections2[i].TryGetValue(engine.UniqueId, out node2))
+                            IDataObject dataObject;
+                            if (m_DataObjectCollections2[i].TryGetValue(engine.UniqueId, out dataObject))
                             {
-                                (node2 as IDisposable).Dispose();
+                                (dataObject as IDisposable).Dispose();
                                 m_DataObjectCollections2.RemoveAt(i);
                                 break;
                             }
@@ -307,17 +307,17 @@ namespace Ion.Services.Analytics
 
                         CreateDatabase(new string[] { dbFile }, new string[] { dbType }, manager);
                         
-                        foreach (XElement child in node.Descendants("module"))
+                        foreach (XElement moduleNode in node.Descendants("module"))
                         {
-                            var dbTypeM = child.Attribute("database.type").Value;
-                            var dbFileM = child.Attribute("database.resource").Value;
+                            var dbTypeM = moduleNode.Attribute("database.type").Value;
+                            var dbFileM = moduleNode.Attribute("database.resource").Value;
                             
                             CreateDatabase(new string[] { dbFileM }, new string[] { dbTypeM }, manager);
 
-                            foreach (XElement ch in child.Descendants("rule"))
+                            foreach (XElement ruleNode in moduleNode.Descendants("rule"))
                             {
-                                var dbTypeR = ch.Attribute("database.type").Value;
-                                var dbFileR = ch.Attribute("database.resource").Value;
+                                var dbTypeR = ruleNode.Attribute("database.type").Value;
+                                var dbFileR = ruleNode.Attribute("database.resource").Value;
                                 
                                 CreateDatabase(new string[] { dbFileR }, new string[] { dbTypeR }, manager);
                             }

@@ -117,7 +117,6 @@ namespace Ion.Services.Analytics
     }
     public override void OnEventFired(string sender, string topic, EventArgs e)
     {
-      EventManagerArgs args = (EventManagerArgs)e;
       if (String.Compare(topic, "tns1:RuleEngine/CellMotionDetector/Motion", true) == 0)
         HttpEventManager.GetInstance().SendEvent(topic, HttpConstants.HttpAnalyticMotionEvent, null, e);
       else if (String.Compare(topic, "tns1:RuleEngine/ObjectDetection/Object", true) == 0)

@@ -248,9 +248,10 @@ namespace Ion.Services.Analytics
             if (Directory.Exists(packageDir))
             {
                 // the new files wait beside the package, so that the next upload does not take them
-                if (Directory.Exists(packageDir + ".temp"))
-                    Directory.Delete(packageDir + ".temp", true);
-                MoveTempPackageFiles(packageDir + ".temp");
+                string pendingDir = packageDir + ".temp";
+                if (Directory.Exists(pendingDir))
+                    Directory.Delete(pendingDir, true);
+                MoveTempPackageFiles(pendingDir);
                 File.Create(Path.Combine(packageDir, "TO_REPLACE.txt"));
             }
             else

@@ -93,8 +93,9 @@ namespace Ion.Services.Analytics.Tests
       Assert.Equal(String.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3}", 2 / 18.0, 4 / 22.0, 6 / 18.0, 11 / 22.0), Roi(1, "position"));
       Assert.Equal(3, Roi(1, "framecount"));
       Assert.Equal(false, Roi(2, "enabled"));
-      Assert.Equal("5", Item(rule.ConfigurationToXml(), "AlarmOnDelay"));
-      Assert.Equal("7", Item(rule.ConfigurationToXml(), "AlarmOffDelay"));
+      string xml = rule.ConfigurationToXml();
+      Assert.Equal("5", Item(xml, "AlarmOnDelay"));
+      Assert.Equal("7", Item(xml, "AlarmOffDelay"));
       Assert.Equal(MotionTopic, XElement.Parse(rule.DescriptionToXml()).Descendants().Single(x => x.Name.LocalName == "ParentTopic").Value);
       string topic, httpEvent;
       Assert.Equal("RuleEngine", XElement.Parse(rule.EventTopicDescriptionToXml(out topic, out httpEvent)).Name.LocalName);
